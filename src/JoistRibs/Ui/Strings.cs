@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Resources;
 using System.Windows.Forms;
 using AMSPRO;
+using DraderexLanguage = AMSPRO.AmsLanguage;
 
 namespace DRADEREX.AddIns.JoistRibs.Ui
 {
@@ -46,7 +47,7 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
 
         public static bool IsRightToLeft
         {
-            get { return DraderexLanguages.IsRightToLeft(language); }
+            get { return language == DraderexLanguage.Arabic; }
         }
 
         private static ResourceManager Manager(DraderexLanguage lang)
