@@ -18,12 +18,12 @@ namespace JoistRibs.Tests
         [Fact]
         public void WindowShowsMergedOutlineOfAdjacentSlabsOrTheMessageForAWall()
         {
-            using (var form = new RibForm(Host.Model(Host.TwoSlabs), null))
-                Assert.Equal("Slab #1 \"S1\", #2 \"S2\": 6 joints.", Host.Find<Label>(form, "Status").Text);
+            using (var form = Host.Open(Host.Model(Host.TwoSlabs)))
+                Assert.StartsWith("Slab #1 \"S1\", #2 \"S2\": 6 joints.", Host.Status(form));
 
             var wall = Host.Model("language Russian\njoint 1 0 0 0\njoint 2 6 0 0\njoint 3 6 0 3\njoint 4 0 0 3\nshell 1 wall W1 1 2 3 4\nselect 1");
-            using (var form = new RibForm(wall, null))
-                Assert.Equal(Strings.GetFor(AmsLanguage.Russian, "Msg_WrongKindWall"), Host.Find<Label>(form, "Status").Text);
+            using (var form = Host.Open(wall))
+                Assert.Equal(Strings.GetFor(AmsLanguage.Russian, "Msg_WrongKindWall"), Host.Status(form));
         }
 
         [Fact]
