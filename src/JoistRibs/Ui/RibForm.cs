@@ -28,13 +28,20 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
 
         private readonly NoWheelNumericUpDown fallbackWidth, spacing, edgeOffset, layoutAngle, minLength;
         private readonly NoWheelNumericUpDown rectDepth, rectWidth, jointTolerance;
+        private readonly NoWheelNumericUpDown stiffenerOffset, spacing2, ribWidth2, blockLength, blockWidth, ribWidth;
         private readonly NoWheelComboBox direction, sectionSource, existingSection, library;
         private readonly TextBox sectionName, librarySection, groupName, extraGroups;
-        private readonly CheckBox slabGroup;
+        private readonly CheckBox slabGroup, perimeterRibs, stiffener, twoWay, hollow, rotate90;
+        private readonly Button placeBlocks;
 
         private ShellFootprintResult footprint;
         private BoundaryBeamQueryResult beams = new BoundaryBeamQueryResult();
         private RibPlanResult plan;
+        // The layers beside the ribs; each is empty (or null) while its check box is off.
+        private List<RibSegment> perimeter = new List<RibSegment>(), coveredEdges = new List<RibSegment>();
+        private List<RibSegment> stiffeners = new List<RibSegment>();
+        private RibPlanResult dir2;
+        private HollowBlockResult blocks;
         private int edgeIndex;
         // The status line: the slab and its beams, the plan, then the last action.
         private string slabText = "", planText = "";
@@ -64,6 +71,21 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
             foreach (var n in new[] { spacing, edgeOffset, layoutAngle, minLength })
                 n.ValueChanged += delegate { Recompute(); };
             direction.SelectedIndexChanged += delegate { Recompute(); };
+            perimeterRibs = AddCheck("Chk_Perimeter");
+            stiffener = AddCheck("Chk_Stiffener");
+            stiffenerOffset = AddNumber("Lbl_StiffenerOffset", 0m, -50m, 50m, 2);
+            twoWay = AddCheck("Chk_TwoWay");
+            spacing2 = AddNumber("Lbl_Spacing2", 0.5m, 0.05m, 20m, 3);
+            ribWidth2 = AddNumber("Lbl_RibWidth2", 0.12m, 0m, 2m, 3);
+            hollow = AddCheck("Chk_Hollow");
+            blockLength = AddNumber("Lbl_BlockLength", 0.4m, 0.05m, 5m, 3);
+            blockWidth = AddNumber("Lbl_BlockWidth", 0.35m, 0.05m, 5m, 3);
+            rotate90 = AddCheck("Chk_Rotate90");
+            ribWidth = AddNumber("Lbl_RibWidth", 0.12m, 0m, 2m, 3);
+            foreach (var n in new[] { stiffenerOffset, spacing2, ribWidth2, blockLength, blockWidth, ribWidth })
+                n.ValueChanged += delegate { Recompute(); };
+            foreach (var c in new[] { perimeterRibs, stiffener, twoWay, hollow, rotate90 })
+                c.CheckedChanged += delegate { Recompute(); };
 
             sectionSource = AddChoice("Lbl_SectionSource", "Src_CreateRect", "Src_ExistingIndex", "Src_ImportLibrary");
             rectDepth = AddNumber("Lbl_RectDepth", 0.3m, 0.01m, 5m, 3);
@@ -81,13 +103,16 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
             slabGroup = AddCheck("Chk_SlabGroup");
             jointTolerance = AddNumber("Lbl_JointTolerance", 0.01m, 0.001m, 1m, 3);
             AddRow(NewButton("Btn_PlaceRibs", delegate { PlaceRibs(); }));
+            placeBlocks = NewButton("Btn_PlaceBlocks", delegate { PlaceBlocks(); });
+            placeBlocks.Enabled = HollowBlockWriter.HasGraphicsApi(host);
+            AddRow(placeBlocks);
             StackLayout.Restack(settingsPane);
 
             var scroll = new Panel { Dock = DockStyle.Left, Width = 400, AutoScroll = true };
             scroll.Controls.Add(settingsPane);
             status.Name = "Status";
             status.Dock = DockStyle.Bottom;
-            status.Height = 64;
+            status.Height = 96;
             status.Padding = new Padding(6, 4, 6, 4);
             preview.Name = "Preview";
             preview.Dock = DockStyle.Fill;
@@ -272,17 +297,79 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
         private void Recompute()
         {
             if (loading || footprint == null || !footprint.Ok) return;
-            plan = RibGeometry.Build(BuildInput());
+            var input = BuildInput();
+            plan = RibGeometry.Build(input);
+            perimeter = new List<RibSegment>();
+            coveredEdges = new List<RibSegment>();
+            stiffeners = new List<RibSegment>();
+            dir2 = null;
+            blocks = null;
+            if (perimeterRibs.Checked)
+                PerimeterBeams.ClassifyOuter(footprint.Polygon, beams.Strips, Math.Max(0.08, (double)fallbackWidth.Value / 2 + 0.05),
+                    "PERIM", input.Z, out perimeter, out coveredEdges);
+            if (stiffener.Checked && plan.Ok)
+                stiffeners = StiffenerGeometry.Build(plan.Ribs, footprint.Polygon, plan.PerpDirection, input.Z, input.MinLength,
+                    input.SectionName, beams.Strips, (double)stiffenerOffset.Value);
+            if (twoWay.Checked)
+            {
+                // The second family is the same layout turned by 90 degrees.
+                input.LayoutAngleDegrees += 90;
+                input.Spacing = (double)spacing2.Value;
+                dir2 = RibGeometry.Build(input);
+            }
+            if (hollow.Checked && plan.Ok)
+            {
+                double half = (double)ribWidth.Value / 2;
+                blocks = HollowBlockGeometry.Build(new HollowBlockInput
+                {
+                    Polygon = footprint.Polygon,
+                    EdgeIndex = edgeIndex,
+                    DirectionMode = (RibDirectionMode)direction.SelectedIndex,
+                    LayoutAngleDegrees = (double)layoutAngle.Value,
+                    Spacing = (double)spacing.Value,
+                    MinLength = (double)minLength.Value,
+                    Z = input.Z,
+                    RibPlan = plan,
+                    ExclusionStrips = beams.Strips,
+                    StiffenerStrips = BoundaryBeamQuery.StripsFromSegments(stiffeners.Select(r => r.Start.XY).ToList(),
+                        stiffeners.Select(r => r.End.XY).ToList(), stiffeners.Select(r => half).ToList()),
+                    BlockLength = (double)blockLength.Value,
+                    BlockWidth = (double)blockWidth.Value,
+                    Rotate90 = rotate90.Checked,
+                    RibWidth = (double)ribWidth.Value,
+                    TwoWay = twoWay.Checked,
+                    Dir2RibPlan = dir2,
+                    RibWidth2 = (double)ribWidth2.Value
+                });
+            }
             ShowPlan(null);
         }
 
         private void ShowPlan(string action)
         {
             bool alongEdge = direction.SelectedIndex == (int)RibDirectionMode.AlongEdge;
-            preview.SetData(footprint.Polygon, plan.Ok ? plan.Ribs : null, alongEdge ? edgeIndex : -1);
-            planText = plan.Ok
-                ? Strings.Format("Status_Ribs", plan.Ribs.Count, plan.ClippedBoundary)
-                : Strings.Format("Status_PlanError", Strings.Get(plan.Error));
+            preview.SetData(footprint.Polygon, plan.Ok ? plan.Ribs : null, blocks != null && blocks.Ok ? blocks.Blocks : null,
+                perimeter, coveredEdges, stiffeners, alongEdge ? edgeIndex : -1);
+            preview.SetDir2Ribs(dir2 != null && dir2.Ok ? dir2.Ribs : null);
+            var text = new List<string>
+            {
+                plan.Ok ? Strings.Format("Status_Ribs", plan.Ribs.Count, plan.ClippedBoundary)
+                    : Strings.Format("Status_PlanError", Strings.Get(plan.Error))
+            };
+            if (perimeterRibs.Checked) text.Add(Strings.Format("Status_Perimeter", perimeter.Count, coveredEdges.Count));
+            if (stiffener.Checked && plan.Ok)
+                text.Add(stiffeners.Count > 0 ? Strings.Format("Status_Stiffener", stiffeners.Count)
+                    : Strings.Format("Status_NoStiffener", StiffenerGeometry.MinMainRibLength));
+            if (dir2 != null)
+                text.Add(dir2.Ok ? Strings.Format("Status_Dir2", dir2.Ribs.Count) : Strings.Format("Status_Dir2Error", Strings.Get(dir2.Error)));
+            if (blocks != null)
+            {
+                text.Add(blocks.Ok
+                    ? Strings.Format("Status_Blocks", blocks.Blocks.Count, blocks.SkippedBoundary, blocks.SkippedStiffener, blocks.AddedAtEnds)
+                    : Strings.Format("Status_BlocksError", Strings.Get(blocks.Error)));
+                if (blocks.Warnings.Count > 0) text.Add(Strings.Format("Status_BlockWarnings", blocks.Warnings.Count, blocks.Warnings[0]));
+            }
+            planText = string.Join(" ", text);
             SetStatus(action);
         }
 
@@ -307,10 +394,18 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
         private void DeleteSelected()
         {
             if (plan == null || !plan.Ok) return;
-            var ribs = preview.GetSelectedRibIndices();
-            for (int i = ribs.Count - 1; i >= 0; i--) plan.Ribs.RemoveAt(ribs[i]);
+            int count = preview.SelectedCount;
+            RemoveAt(plan.Ribs, preview.GetSelectedRibIndices());
+            RemoveAt(stiffeners, preview.GetSelectedStiffenerIndices());
+            if (dir2 != null && dir2.Ok) RemoveAt(dir2.Ribs, preview.GetSelectedDir2Indices());
+            if (blocks != null && blocks.Ok) RemoveAt(blocks.Blocks, preview.GetSelectedHollowIndices());
             preview.ClearSelection(false);
-            ShowPlan(Strings.Format("Status_Deleted", ribs.Count));
+            ShowPlan(Strings.Format("Status_Deleted", count));
+        }
+
+        private static void RemoveAt<T>(List<T> list, List<int> sortedIndices)
+        {
+            for (int i = sortedIndices.Count - 1; i >= 0; i--) list.RemoveAt(sortedIndices[i]);
         }
 
         private void PlaceRibs()
@@ -318,12 +413,25 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
             StoreSettings();
             if (footprint == null || !footprint.Ok) return;
             var input = BuildInput();
-            var r = RibWriter.Apply(host, input, plan);
+            // Perimeter ribs, stiffeners and second-direction ribs are placed with the ribs.
+            var all = plan == null || !plan.Ok ? plan : new RibPlanResult
+            {
+                Ok = true,
+                Ribs = plan.Ribs.Concat(perimeter).Concat(stiffeners).Concat(dir2 != null && dir2.Ok ? dir2.Ribs : new List<RibSegment>()).ToList()
+            };
+            var r = RibWriter.Apply(host, input, all);
             string text = r.Ok
                 ? Strings.Format("Status_Placed", r.FramesCreated, r.Duplicates, r.JointsCreated, input.SectionName)
                 : Strings.Format("Status_PlaceError", Strings.Get(r.Error));
             if (!string.IsNullOrEmpty(r.SectionNote)) text += " " + Strings.Format("Status_Note", r.SectionNote);
             SetStatus(text);
+        }
+
+        private void PlaceBlocks()
+        {
+            StoreSettings();
+            var r = HollowBlockWriter.Apply(host, blocks);
+            SetStatus(r.Ok ? Strings.Format("Status_BlocksPlaced", r.Created) : Strings.Format("Status_PlaceError", Strings.Get(r.Error)));
         }
     }
 }
