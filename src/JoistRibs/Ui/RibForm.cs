@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 using DRADEREX.AddIns.JoistRibs.Ams;
 using DRADEREX.AddIns.JoistRibs.Engine;
+using DRADEREX.AddIns.Shared.Sections;
 using AMSPRO;
 
 namespace DRADEREX.AddIns.JoistRibs.Ui
@@ -98,6 +99,9 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
             library.DropDownStyle = ComboBoxStyle.DropDown;
             library.Items.AddRange(SectionBridge.GetLibraries(host).ToArray());
             librarySection = AddText("Lbl_LibrarySection", "");
+            var browse = new Button { Name = "Browse", Text = SectionPickerText.Get(Strings.Language, "Browse"), Width = 100, Height = 26 };
+            browse.Click += delegate { BrowseLibrary(); };
+            AddRow(new Label(), browse);
             groupName = AddText("Lbl_GroupName", "JoistRibs");
             extraGroups = AddText("Lbl_ExtraGroups", "");
             slabGroup = AddCheck("Chk_SlabGroup");
@@ -406,6 +410,18 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
         private static void RemoveAt<T>(List<T> list, List<int> sortedIndices)
         {
             for (int i = sortedIndices.Count - 1; i >= 0; i--) list.RemoveAt(sortedIndices[i]);
+        }
+
+        /// <summary>Chooses a library section in the picker and sets it as the rib section.</summary>
+        private void BrowseLibrary()
+        {
+            using (var picker = new SectionPicker(Strings.Language))
+            {
+                if (picker.ShowDialog(this) != DialogResult.OK || picker.Selected == null) return;
+                library.Text = picker.Selected.Library;
+                librarySection.Text = picker.Selected.Label;
+                sectionSource.SelectedIndex = (int)SectionSourceKind.ImportLibrary;
+            }
         }
 
         private void PlaceRibs()
