@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using AMSPRO;
+using DRADEREX.AddIns.JoistRibs.Engine;
 using DRADEREX.AddIns.JoistRibs.Ui;
 using Xunit;
 
@@ -30,6 +32,11 @@ frame 5 3 6 1
 shell 1 slab S1 1 2 3 4
 shell 2 slab S2 2 5 6 3
 select 1 2";
+
+        public static List<Point3> Rect(double x0, double y0, double x1, double y1, double z = 3) => new List<Point3>
+        {
+            new Point3(x0, y0, z), new Point3(x1, y0, z), new Point3(x1, y1, z), new Point3(x0, y1, z)
+        };
 
         public static AMSAPI Model(string text) => AMSAPI.FromLines(text.Split('\n'));
 

@@ -97,18 +97,13 @@ select 1");
             Assert.All(host.PolyLines, p => Assert.True(p.Closed && p.Points.Count == 4 && p.Points.All(q => q.Z == 3)));
         }
 
-        static List<Point3> Rect(double w, double h) => new List<Point3>
-        {
-            new Point3(0, 0, 3), new Point3(w, 0, 3), new Point3(w, h, 3), new Point3(0, h, 3)
-        };
-
         static ExclusionStrip Strip(double x1, double y1, double x2, double y2, double half) =>
             new ExclusionStrip(new Vec2(x1, y1), new Vec2(x2, y2), half);
 
         [Fact]
         public void PerimeterCoverageNeedsNinetyPercentWithStripEndsExtended()
         {
-            PerimeterBeams.ClassifyOuter(Rect(10, 10), new List<ExclusionStrip> { Strip(0, 0, 8, 0, 0.1), Strip(10, 0, 10, 9.5, 0.1) },
+            PerimeterBeams.ClassifyOuter(Host.Rect(0, 0, 10, 10), new List<ExclusionStrip> { Strip(0, 0, 8, 0, 0.1), Strip(10, 0, 10, 9.5, 0.1) },
                 0.08, null, 3, out var missing, out var covered);
             Assert.Equal(3, missing.Count);
             Assert.Equal(10, covered.Single().Start.X);
@@ -122,18 +117,18 @@ select 1");
         public void StiffenerAnchorsOnTheLongestRibAndSplitsAtBeams()
         {
             var ribs = new[] { Rib(0, 1, 5, 1), Rib(2, 2, 10, 2) };
-            var s = StiffenerGeometry.Build(ribs, Rect(10, 7), new Vec2(0, 1), 3, 0.05, null, null).Single();
+            var s = StiffenerGeometry.Build(ribs, Host.Rect(0, 0, 10, 7), new Vec2(0, 1), 3, 0.05, null, null).Single();
             Assert.Equal(6, s.Start.X, 6);
             Assert.Equal(7, s.Length, 6);
-            Assert.Equal(7, StiffenerGeometry.Build(ribs, Rect(10, 7), new Vec2(0, 1), 3, 0.05, null, null, 1).Single().Start.X, 6);
-            Assert.Equal(2, StiffenerGeometry.Build(ribs, Rect(10, 7), new Vec2(0, 1), 3, 0.05, null,
+            Assert.Equal(7, StiffenerGeometry.Build(ribs, Host.Rect(0, 0, 10, 7), new Vec2(0, 1), 3, 0.05, null, null, 1).Single().Start.X, 6);
+            Assert.Equal(2, StiffenerGeometry.Build(ribs, Host.Rect(0, 0, 10, 7), new Vec2(0, 1), 3, 0.05, null,
                 new[] { Strip(0, 3.5, 10, 3.5, 0.15) }).Count);
-            Assert.Empty(StiffenerGeometry.Build(new[] { Rib(0, 1, 6, 1) }, Rect(10, 7), new Vec2(0, 1), 3, 0.05, null, null));
+            Assert.Empty(StiffenerGeometry.Build(new[] { Rib(0, 1, 6, 1) }, Host.Rect(0, 0, 10, 7), new Vec2(0, 1), 3, 0.05, null, null));
         }
 
         static HollowBlockResult Blocks(Action<HollowBlockInput> set, double width = 10, double height = 3)
         {
-            var input = new HollowBlockInput { Polygon = Rect(width, height), Z = 3, Spacing = 1, RibWidth = 0.12, BlockLength = 0.4, BlockWidth = 0.4 };
+            var input = new HollowBlockInput { Polygon = Host.Rect(0, 0, width, height), Z = 3, Spacing = 1, RibWidth = 0.12, BlockLength = 0.4, BlockWidth = 0.4 };
             input.RibPlan = RibGeometry.Build(new RibPlanInput { Polygon = input.Polygon, Spacing = 1, Z = 3 });
             set(input);
             return HollowBlockGeometry.Build(input);

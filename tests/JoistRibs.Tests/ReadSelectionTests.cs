@@ -53,24 +53,19 @@ namespace JoistRibs.Tests
             public AddInSettings Settings => null;
         }
 
-        static List<Point3> Rect(double x0, double y0, double x1, double y1, double z = 3) => new List<Point3>
-        {
-            new Point3(x0, y0, z), new Point3(x1, y0, z), new Point3(x1, y1, z), new Point3(x0, y1, z)
-        };
-
         [Fact]
         public void SlabUnionMergesSharedEdgesAndRejectsOtherContacts()
         {
-            Assert.True(SlabUnion.TryBuild(new[] { Rect(0, 0, 6, 7), Rect(6, 0, 12, 7) }, out var union, out _));
+            Assert.True(SlabUnion.TryBuild(new[] { Host.Rect(0, 0, 6, 7), Host.Rect(6, 0, 12, 7) }, out var union, out _));
             Assert.Equal(6, union.Count);
             Assert.Equal(12, union.Max(p => p.X));
 
-            Assert.False(SlabUnion.TryBuild(new[] { Rect(0, 0, 6, 7), Rect(6, 0, 12, 7, 6) }, out _, out var key));
+            Assert.False(SlabUnion.TryBuild(new[] { Host.Rect(0, 0, 6, 7), Host.Rect(6, 0, 12, 7, 6) }, out _, out var key));
             Assert.Equal("Msg_SlabsDifferentZ", key);
-            Assert.False(SlabUnion.TryBuild(new[] { Rect(0, 0, 6, 7), Rect(8, 0, 12, 7) }, out _, out key));
+            Assert.False(SlabUnion.TryBuild(new[] { Host.Rect(0, 0, 6, 7), Host.Rect(8, 0, 12, 7) }, out _, out key));
             Assert.Equal("Msg_SlabsNotAdjacent", key);
             // Touching at one corner only is no shared edge.
-            Assert.False(SlabUnion.TryBuild(new[] { Rect(0, 0, 6, 7), Rect(6, 7, 12, 14) }, out _, out key));
+            Assert.False(SlabUnion.TryBuild(new[] { Host.Rect(0, 0, 6, 7), Host.Rect(6, 7, 12, 14) }, out _, out key));
             Assert.Equal("Msg_SlabsNotAdjacent", key);
         }
 

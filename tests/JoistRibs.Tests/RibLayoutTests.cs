@@ -10,14 +10,9 @@ namespace JoistRibs.Tests
 {
     public class RibLayoutTests
     {
-        static List<Point3> Rect(double w, double h) => new List<Point3>
-        {
-            new Point3(0, 0, 3), new Point3(w, 0, 3), new Point3(w, h, 3), new Point3(0, h, 3)
-        };
-
         static RibPlanResult Plan(Action<RibPlanInput> set)
         {
-            var input = new RibPlanInput { Polygon = Rect(10, 7), Z = 3 };
+            var input = new RibPlanInput { Polygon = Host.Rect(0, 0, 10, 7), Z = 3 };
             set(input);
             return RibGeometry.Build(input);
         }
@@ -64,7 +59,7 @@ frame 2 2 3 9
 frame 3 5 6 1
 frame 4 7 1 1
 frame 5 7 8 1");
-            var r = BoundaryBeamQuery.Build(host, Rect(10, 7), 0.4);
+            var r = BoundaryBeamQuery.Build(host, Host.Rect(0, 0, 10, 7), 0.4);
             Assert.Equal(5, r.FramesScanned);
             // The interior beam, the column and the beam a level below are not boundary beams.
             Assert.Equal(new[] { 1, 2 }, r.Strips.Select(s => s.FrameIndex));
