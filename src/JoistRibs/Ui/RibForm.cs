@@ -33,7 +33,6 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
         private readonly NoWheelComboBox direction, sectionSource, existingSection, library;
         private readonly TextBox sectionName, librarySection, groupName, extraGroups;
         private readonly CheckBox slabGroup, perimeterRibs, stiffener, twoWay, hollow, rotate90;
-        private readonly Button placeBlocks;
 
         private ShellFootprintResult footprint;
         private BoundaryBeamQueryResult beams = new BoundaryBeamQueryResult();
@@ -107,7 +106,7 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
             slabGroup = AddCheck("Chk_SlabGroup");
             jointTolerance = AddNumber("Lbl_JointTolerance", 0.01m, 0.001m, 1m, 3);
             AddRow(NewButton("Btn_PlaceRibs", delegate { PlaceRibs(); }));
-            placeBlocks = NewButton("Btn_PlaceBlocks", delegate { PlaceBlocks(); });
+            var placeBlocks = NewButton("Btn_PlaceBlocks", delegate { PlaceBlocks(); });
             placeBlocks.Enabled = HollowBlockWriter.HasGraphicsApi(host);
             AddRow(placeBlocks);
             StackLayout.Restack(settingsPane);
