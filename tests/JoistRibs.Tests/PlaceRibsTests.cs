@@ -28,8 +28,9 @@ namespace JoistRibs.Tests
                 Host.Select(form, PreviewHitKind.Rib, 0);
                 Assert.Contains("Selected #1, 7.00 m long.", Host.Status(form));
                 Host.Raise(form, "DeleteRequested");
+                Host.Find<ComboBox>(form, "Lbl_SectionSource").SelectedIndex = (int)SectionSourceKind.ExistingIndex;
                 Host.Click(form, "Btn_PlaceRibs");
-                Assert.Contains("Placed: 18 frames created", Host.Status(form));
+                Assert.Contains("Placed: 18 frames created, 0 duplicates, 36 joints created, section B300x600.", Host.Status(form));
             }
         }
 

@@ -435,6 +435,7 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
                 Ribs = plan.Ribs.Concat(perimeter).Concat(stiffeners).Concat(dir2 != null && dir2.Ok ? dir2.Ribs : new List<RibSegment>()).ToList()
             };
             var r = RibWriter.Apply(host, input, all);
+            if (r.Ok && input.SectionSource == SectionSourceKind.ExistingIndex) input.SectionName = ((SectionListItem)existingSection.SelectedItem).Name;
             string text = r.Ok
                 ? Strings.Format("Status_Placed", r.FramesCreated, r.Duplicates, r.JointsCreated, input.SectionName)
                 : Strings.Format("Status_PlaceError", Strings.Get(r.Error));
