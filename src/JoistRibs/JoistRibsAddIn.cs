@@ -52,7 +52,9 @@ public sealed class JoistRibsAddIn : IAddInV2, IAddInLocalized
         if (form is not null && !form.IsDisposed)
         {
             // Errors while closing are swallowed so that Shutdown still clears its references.
-            try { form.Close(); form.Dispose(); } catch (Exception) { }
+            // The close handler clears the field, so the window is held in a local.
+            var closing = form;
+            try { closing.Close(); closing.Dispose(); } catch (Exception) { }
             form = null;
         }
         host = null; context = null;

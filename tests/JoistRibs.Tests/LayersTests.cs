@@ -88,6 +88,11 @@ select 1");
             {
                 Host.Find<CheckBox>(form, "Chk_Hollow").Checked = true;
                 Assert.Contains("276 hollow blocks (12 skipped at beams", Host.Status(form));
+                // A click inside the first block by the outline of the next one hits the first.
+                var preview = form.Controls.Find("Preview", true).Single();
+                var hit = new object[] { 0.79, 0.75, null, null };
+                Host.Invoke(preview, "HitTestItem", hit);
+                Assert.Equal(new object[] { PreviewHitKind.Hollow, 0 }, hit.Skip(2));
                 Host.Select(form, PreviewHitKind.Hollow, 0);
                 Host.Raise(form, "DeleteRequested");
                 Host.Click(form, "Btn_PlaceBlocks");
@@ -159,6 +164,16 @@ select 1");
             Assert.Equal(5.06, atStiffener.Blocks.Where(b => b.Center.X > 5).Min(b => b.Corners.Min(c => c.X)), 4);
             Assert.Equal(3, atStiffener.AddedAtEnds);
             Assert.Equal(0.14, left.Min(b => b.Length), 4);
+
+            // A notch by the stiffener holds one block of a column back, and the next column
+            // packs against that block, not onto it.
+            var notched = Blocks(i =>
+            {
+                i.Polygon.InsertRange(1, new[] { new Point3(4.85, 0, 3), new Point3(4.85, 1.6, 3), new Point3(4.95, 1.6, 3), new Point3(4.95, 0, 3) });
+                i.StiffenerStrips = new List<ExclusionStrip> { Strip(5, 0, 5, 4, 0.06) };
+            }, 10, 4);
+            Assert.All(notched.Blocks, a => Assert.DoesNotContain(notched.Blocks, b => b != a && b.Center.Y == a.Center.Y
+                && Math.Abs(b.Center.X - a.Center.X) + 1e-9 < 0.5 * (a.Length + b.Length)));
         }
 
         [Fact]

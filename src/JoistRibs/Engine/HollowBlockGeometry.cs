@@ -549,10 +549,13 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
                 // This moves the column's end onto the cursor, and the column's new start becomes
                 // the next cursor, so the columns pack without gaps. Example: face 5.0, cursor
                 // 4.999999, column 3.8..4.2 gives delta 0.799999 and a new start of 4.599999.
+                // Where a block of the column was put back, the next column packs against that
+                // block's start instead.
                 double delta = cursor - oldEnd;
+                bool moved = true;
                 if (Math.Abs(delta) > 1e-12)
-                    ShiftHollowStationByStart(blocks, oldStart, delta, origin, edge, poly, stiffStrips, z);
-                cursor = oldStart + delta;
+                    moved = ShiftHollowStationByStart(blocks, oldStart, delta, origin, edge, poly, stiffStrips, z);
+                cursor = moved ? oldStart + delta : Math.Min(oldStart, oldStart + delta);
                 stationStarts[si] = oldStart + delta;
             }
 
@@ -565,11 +568,12 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
                 double oldStart = stationStarts[si];
                 double L = stationMaxLen[si];
                 // The right side is mirrored: the column's start meets the cursor, and the cursor
-                // then advances by the column length.
+                // then advances by the column length, from a put-back block where there is one.
                 double delta = cursor - oldStart;
+                bool moved = true;
                 if (Math.Abs(delta) > 1e-12)
-                    ShiftHollowStationByStart(blocks, oldStart, delta, origin, edge, poly, stiffStrips, z);
-                cursor = oldStart + delta + L;
+                    moved = ShiftHollowStationByStart(blocks, oldStart, delta, origin, edge, poly, stiffStrips, z);
+                cursor = (moved ? oldStart + delta : Math.Max(oldStart, oldStart + delta)) + L;
                 stationStarts[si] = oldStart + delta;
             }
         }
@@ -619,12 +623,13 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
         /// <summary>
         /// Moves every block whose start is within StationTol of stationStart. A block that would
         /// leave the outline or touch a stiffener is put back individually, so only part of a
-        /// column may move.
+        /// column may move. Returns false when a block was put back.
         /// </summary>
-        private static void ShiftHollowStationByStart(List<HollowBlock> blocks, double stationStart, double delta, Vec2 origin,
+        private static bool ShiftHollowStationByStart(List<HollowBlock> blocks, double stationStart, double delta, Vec2 origin,
             Vec2 edge, List<Vec2> poly, IList<ExclusionStrip> stiffStrips, double z)
         {
             Vec2 shiftVec = edge * delta;
+            bool allMoved = true;
             for (int i = 0; i < blocks.Count; i++)
             {
                 HollowBlock b = blocks[i];
@@ -652,8 +657,10 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
                     for (int c = 0; c < 4; c++)
                         b.Corners[c] = oldCorners[c];
                     b.Center = oldCenter;
+                    allMoved = false;
                 }
             }
+            return allMoved;
         }
 
         /// <summary>

@@ -158,6 +158,16 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
             var edgeCount = new Dictionary<string, int>(StringComparer.Ordinal);
             var edgeRep = new Dictionary<string, EdgeRep>(StringComparer.Ordinal);
             var vertexPos = new Dictionary<string, Point3>(StringComparer.Ordinal);
+            // An unindexed point within xyTol of one seen before takes that point's key, so two
+            // copies on either side of a grid rounding midpoint still meet.
+            var loose = new List<Point3>();
+            Func<Point3, string> keyOf = delegate(Point3 p)
+            {
+                if (p == null || p.JointIndex > 0) return VertexKey(p, xyTol);
+                foreach (var q in loose) if (SamePoint(q, p, xyTol)) return VertexKey(q, xyTol);
+                loose.Add(p);
+                return VertexKey(p, xyTol);
+            };
 
             foreach (var poly in slabs)
             {
@@ -165,7 +175,7 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
                 for (int i = 0; i < n; i++)
                 {
                     Point3 p0 = poly[i], p1 = poly[(i + 1) % n];
-                    string k0 = VertexKey(p0, xyTol), k1 = VertexKey(p1, xyTol);
+                    string k0 = keyOf(p0), k1 = keyOf(p1);
                     // Skips edges whose two ends fall on the same key, so no vertex becomes its
                     // own neighbour.
                     if (k0 == k1) continue;

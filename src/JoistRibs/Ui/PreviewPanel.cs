@@ -778,6 +778,7 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
 
             int hollowBest = -1;
             double hollowD = double.MaxValue;
+            bool hollowInside = false;
             for (int i = 0; i < blocks.Count; i++)
             {
                 HollowBlock hb = blocks[i];
@@ -790,15 +791,15 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
                     double ds = pt.Y - hb.Center.Y;
                     double dist = Math.Sqrt(dc * dc + ds * ds);
                     // Of several blocks that contain the point, the one with the nearest centre
-                    // wins. Centre distances and outline distances share hollowD, so the candidate
-                    // found may be of either kind.
-                    if (dist < hollowD)
+                    // wins. A containing block beats any block that is only near its outline.
+                    if (!hollowInside || dist < hollowD)
                     {
+                        hollowInside = true;
                         hollowD = dist;
                         hollowBest = i;
                     }
                 }
-                else
+                else if (!hollowInside)
                 {
                     for (int k = 0; k < 4; k++)
                     {
