@@ -89,9 +89,8 @@ select 1");
                 Host.Find<CheckBox>(form, "Chk_Hollow").Checked = true;
                 Assert.Contains("276 hollow blocks (12 skipped at beams", Host.Status(form));
                 // A click inside the first block by the outline of the next one hits the first.
-                var preview = form.Controls.Find("Preview", true).Single();
                 var hit = new object[] { 0.79, 0.75, null, null };
-                Host.Invoke(preview, "HitTestItem", hit);
+                Host.Invoke(Host.Find<PreviewPanel>(form, "Preview"), "HitTestItem", hit);
                 Assert.Equal(new object[] { PreviewHitKind.Hollow, 0 }, hit.Skip(2));
                 Host.Select(form, PreviewHitKind.Hollow, 0);
                 Host.Raise(form, "DeleteRequested");
