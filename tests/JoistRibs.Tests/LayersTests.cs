@@ -55,7 +55,6 @@ select 1");
                 Host.Click(form, "Btn_PlaceRibs");
                 Assert.Contains("Placed: 14 frames created", Host.Status(form));
                 Assert.True(HasFrame(host, 6.5, 0, 6.5, 7));
-
             }
             // Ribs cut at the shared beam are 6 m long, and no stiffener is made for them.
             using (var form = Host.Open(Host.Model(Host.TwoSlabs)))
