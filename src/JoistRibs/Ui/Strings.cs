@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Resources;
 using System.Windows.Forms;
 using AMSPRO;
-using DraderexLanguage = AMSPRO.AmsLanguage;
 
 namespace DRADEREX.AddIns.JoistRibs.Ui
 {
@@ -21,24 +20,24 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
             "DRADEREX.AddIns.JoistRibs.Resources.StringsRu", typeof(Strings).Assembly);
 
         // Languages with their own resource table.
-        public static readonly DraderexLanguage[] Supported =
+        public static readonly AmsLanguage[] Supported =
         {
-            DraderexLanguage.English,
-            DraderexLanguage.Arabic,
-            DraderexLanguage.Russian
+            AmsLanguage.English,
+            AmsLanguage.Arabic,
+            AmsLanguage.Russian
         };
 
-        public static DraderexLanguage Normalize(DraderexLanguage value)
+        public static AmsLanguage Normalize(AmsLanguage value)
         {
             // Any language outside Supported, including an enum value with no named member,
             // becomes English.
             bool shipped = Array.IndexOf(Supported, value) >= 0;
-            return shipped ? value : DraderexLanguage.English;
+            return shipped ? value : AmsLanguage.English;
         }
 
-        private static DraderexLanguage language = DraderexLanguage.English;
+        private static AmsLanguage language = AmsLanguage.English;
 
-        public static DraderexLanguage Language
+        public static AmsLanguage Language
         {
             get { return language; }
             // Normalized here so the stored language is always one of Supported.
@@ -47,16 +46,16 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
 
         public static bool IsRightToLeft
         {
-            get { return language == DraderexLanguage.Arabic; }
+            get { return language == AmsLanguage.Arabic; }
         }
 
-        private static ResourceManager Manager(DraderexLanguage lang)
+        private static ResourceManager Manager(AmsLanguage lang)
         {
             // GetFor accepts any language from callers, so it is normalized again here.
             switch (Normalize(lang))
             {
-                case DraderexLanguage.Arabic: return Arabic;
-                case DraderexLanguage.Russian: return Russian;
+                case AmsLanguage.Arabic: return Arabic;
+                case AmsLanguage.Russian: return Russian;
                 default: return English;
             }
         }
@@ -66,7 +65,7 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
             return GetFor(language, key);
         }
 
-        public static string GetFor(DraderexLanguage lang, string key)
+        public static string GetFor(AmsLanguage lang, string key)
         {
             // InvariantCulture reads each table's neutral resources; the language is chosen by
             // table, not by culture.
