@@ -162,8 +162,8 @@ namespace DRADEREX.AddIns.JoistRibs.Ams
                 // slab groups, the slab shells are added to it along with the frames.
                 if (input.ExtraGroups != null && input.ExtraGroups.Count > 0 && r.FrameIndices.Count > 0)
                 {
-                    var modelApi2 = api as IAMSModelingApi;
-                    if (modelApi2 != null)
+                    var modelApi = api as IAMSModelingApi;
+                    if (modelApi != null)
                     {
                         // Extra group names are trimmed and compared case-insensitively, so
                         // repeated names are processed once.
@@ -175,14 +175,14 @@ namespace DRADEREX.AddIns.JoistRibs.Ams
                             if (!touched.Add(gname)) continue;
                             try
                             {
-                                int gidx = modelApi2.EnsureGroup(gname);
+                                int gidx = modelApi.EnsureGroup(gname);
                                 // Slab shells go into a group only when its name matches one of
                                 // SlabGroups, trimmed and case-insensitive, and there are shells
                                 // to add.
                                 bool asSlab = input.SlabGroups != null && input.SlabShells != null && input.SlabShells.Count > 0
                                     && input.SlabGroups.Exists(x =>
                                         string.Equals((x ?? "").Trim(), gname, StringComparison.OrdinalIgnoreCase));
-                                modelApi2.AddToGroup(gidx, r.FrameIndices, asSlab ? input.SlabShells : null);
+                                modelApi.AddToGroup(gidx, r.FrameIndices, asSlab ? input.SlabShells : null);
                                 r.GroupsTouched.Add(gname);
                             }
                             catch (Exception gex)

@@ -371,10 +371,10 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
             int idx = 1;
             IList<ExclusionStrip> strips = input.ExclusionStrips;
 
-            for (int i8 = 0; i8 + 1 < stD1.Count; i8++)
+            for (int si = 0; si + 1 < stD1.Count; si++)
             {
-                double t1 = stD1[i8];
-                double t2 = stD1[i8 + 1];
+                double t1 = stD1[si];
+                double t2 = stD1[si + 1];
                 double gapD1 = Math.Abs(t2 - t1) - 2.0 * half1;
                 if (gapD1 + Eps < W0) continue;
                 double tCD1 = 0.5 * (t1 + t2);
@@ -590,7 +590,7 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
             sMidRef = 0.0;
             if (stiffStrips == null || stiffStrips.Count == 0) return false;
             edge = edge.Normalized();
-            double siteMid = 0.0;
+            double midSum = 0.0;
             int seen = 0;
             for (int i = 0; i < stiffStrips.Count; i++)
             {
@@ -604,12 +604,12 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
                 double hi = ss + h;
                 if (lo < faceLo) faceLo = lo;
                 if (hi > faceHi) faceHi = hi;
-                siteMid += ss;
+                midSum += ss;
                 seen++;
             }
             // Returns false when no non-null strip is present. The out values are then not usable.
             if (seen == 0 || double.IsInfinity(faceLo) || double.IsInfinity(faceHi)) return false;
-            sMidRef = siteMid / seen;
+            sMidRef = midSum / seen;
             return true;
         }
 
@@ -649,10 +649,10 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
                 Vec2 v1 = b.Corners[1].XY;
                 Vec2 v2 = b.Corners[2].XY;
                 Vec2 v3 = b.Corners[3].XY;
-                Vec2 c1 = b.Center.XY;
+                Vec2 vc = b.Center.XY;
                 if (!RibGeometry.PointInPolygon(poly, v0) || !RibGeometry.PointInPolygon(poly, v1)
                     || !RibGeometry.PointInPolygon(poly, v2) || !RibGeometry.PointInPolygon(poly, v3)
-                    || IntersectsAnyStrip(v0, v1, v2, v3, c1, stiffStrips))
+                    || IntersectsAnyStrip(v0, v1, v2, v3, vc, stiffStrips))
                 {
                     for (int c = 0; c < 4; c++)
                         b.Corners[c] = oldCorners[c];

@@ -59,12 +59,12 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
                 Vec2 pa = a.XY, pb = b.XY;
                 if ((pb - pa).Length < 1e-6) continue;
 
-                var seg = new Point3(pa.X, pa.Y, z, a.JointIndex);
-                var seg1 = new Point3(pb.X, pb.Y, z, b.JointIndex);
+                var start = new Point3(pa.X, pa.Y, z, a.JointIndex);
+                var end = new Point3(pb.X, pb.Y, z, b.JointIndex);
                 if (IsCovered(pa, pb, existingStrips, tol))
-                    covered.Add(new RibSegment(cIdx++, seg, seg1, section));
+                    covered.Add(new RibSegment(cIdx++, start, end, section));
                 else
-                    missing.Add(new RibSegment(mIdx++, seg, seg1, section));
+                    missing.Add(new RibSegment(mIdx++, start, end, section));
             }
         }
 

@@ -490,7 +490,7 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
                 }
             }
 
-            double inLength0 = (p1 - p0).Length;
+            double inLength = (p1 - p0).Length;
             double outLength = 0.0;
 
             for (int i = 0; i < pieces.Count; i++)
@@ -508,7 +508,7 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
 
             // The span is counted whenever kept length falls short of input length, including when
             // only pieces shorter than minLength were dropped.
-            if (tally != null && outLength + 1e-6 < inLength0)
+            if (tally != null && outLength + 1e-6 < inLength)
                 tally.ClippedBoundary++;
 
             return result;

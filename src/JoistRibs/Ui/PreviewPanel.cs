@@ -787,9 +787,9 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
                     poly.Add(hb.Corners[k].XY);
                 if (RibGeometry.PointInPolygon(poly, pt))
                 {
-                    double dc = pt.X - hb.Center.X;
-                    double ds = pt.Y - hb.Center.Y;
-                    double dist = Math.Sqrt(dc * dc + ds * ds);
+                    double dx = pt.X - hb.Center.X;
+                    double dy = pt.Y - hb.Center.Y;
+                    double dist = Math.Sqrt(dx * dx + dy * dy);
                     // Of several blocks that contain the point, the one with the nearest centre
                     // wins. A containing block beats any block that is only near its outline.
                     if (!hollowInside || dist < hollowD)
