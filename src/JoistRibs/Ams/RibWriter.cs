@@ -86,8 +86,8 @@ namespace DRADEREX.AddIns.JoistRibs.Ams
                 var reuseFrames = new List<int>();
                 var dedup = FrameDedup.Load(api);   // existing segments (joint-pair)
                 int jointsCreated = 0;
-                // A non-positive tolerance falls back to 0.01.
-                double tol = input.JointTolerance > 0 ? input.JointTolerance : 0.01;
+                // A non-positive tolerance falls back to FrameDedup.JointTolerance.
+                double tol = input.JointTolerance > 0 ? input.JointTolerance : FrameDedup.JointTolerance;
 
                 foreach (var seg in plan.Ribs)
                 {

@@ -151,7 +151,7 @@ namespace DRADEREX.AddIns.JoistRibs.Ams
 
             List<Point3> merged;
             string unionError;
-            if (!SlabUnion.TryBuild(polys, out merged, out unionError, 0.02, 0.05))
+            if (!SlabUnion.TryBuild(polys, out merged, out unionError, SlabUnion.DefaultXyTol, SlabUnion.DefaultZTol))
             {
                 // An empty union error falls back to Msg_UnionTooComplex.
                 r.ErrorKey = string.IsNullOrEmpty(unionError) ? "Msg_UnionTooComplex" : unionError;

@@ -523,10 +523,10 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
             for (int i = 0; i < stationStarts.Count; i++)
             {
                 double mid = stationStarts[i] + 0.5 * stationMaxLen[i];
-                // A column whose middle is within 1e-9 of sMidRef goes into neither list and is
+                // A column whose middle is within Eps of sMidRef goes into neither list and is
                 // left where it is.
-                if (mid < sMidRef - 1e-9) leftIdx.Add(i);
-                else if (mid > sMidRef + 1e-9) rightIdx.Add(i);
+                if (mid < sMidRef - Eps) leftIdx.Add(i);
+                else if (mid > sMidRef + Eps) rightIdx.Add(i);
             }
 
             // Left partition: pack outward from the left stiffener face, nearest station first.

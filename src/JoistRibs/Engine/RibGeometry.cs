@@ -245,7 +245,7 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
                     // Endpoint hits are accepted on both adjacent edges, so a line through a
                     // vertex yields the same t twice and the merge below removes the duplicate.
                     // Edges parallel to the line yield no hit.
-                    if (u >= -1e-9 && u <= 1.0 + 1e-9)
+                    if (u >= -Eps && u <= 1.0 + Eps)
                         ts.Add(s);
                 }
             }
@@ -348,12 +348,12 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
                 double t0 = Vec2.Dot(c - a, r) / rr;
                 double t1 = Vec2.Dot(d - a, r) / rr;
                 if (t0 > t1) { double tmp = t0; t0 = t1; t1 = tmp; }
-                return (t1 >= -1e-9 && t0 <= 1.0 + 1e-9);
+                return (t1 >= -Eps && t0 <= 1.0 + Eps);
             }
 
             double t = Vec2.Cross(ca, s) / denom;
             double u = Vec2.Cross(ca, r) / denom;
-            return (t >= -1e-9 && t <= 1.0 + 1e-9 && u >= -1e-9 && u <= 1.0 + 1e-9);
+            return (t >= -Eps && t <= 1.0 + Eps && u >= -Eps && u <= 1.0 + Eps);
         }
 
         /// <summary>
@@ -390,7 +390,7 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
                     if (strip == null) continue;
                     double s, u;
                     if (!TryIntersectSegSeg(a, b, strip.A, strip.B, out s, out u)) continue;
-                    if (u < -1e-9 || u > 1.0 + 1e-9) continue;        // not on the strip axis segment
+                    if (u < -Eps || u > 1.0 + Eps) continue;        // not on the strip axis segment
                     // A crossing within Eps of either end would leave a zero-length piece.
                     if (s <= Eps || s >= 1.0 - Eps) continue;          // touches only an end
                     cuts.Add(Math.Max(0.0, Math.Min(1.0, s)));
@@ -573,8 +573,8 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
                 double t = Vec2.Cross(w, ed) / denom;
                 double u = Vec2.Cross(w, ab) / denom;
 
-                if (t < -1e-9 || t > 1.0 + 1e-9) continue;
-                if (u < -1e-9 || u > 1.0 + 1e-9) continue;
+                if (t < -Eps || t > 1.0 + Eps) continue;
+                if (u < -Eps || u > 1.0 + Eps) continue;
 
                 cuts.Add(Math.Max(0.0, Math.Min(1.0, t)));
             }
