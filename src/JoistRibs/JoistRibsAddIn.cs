@@ -40,8 +40,7 @@ public sealed class JoistRibsAddIn : IAddInV2, IAddInLocalized
     {
         if (host is null) throw new InvalidOperationException("The add-in has not been initialized by AMS.");
         if (form is not null && !form.IsDisposed) { form.Activate(); return; }
-        var settings = context?.Settings;
-        form = new RibForm(host, settings);
+        form = new RibForm(host, context?.Settings);
         // Clearing the field on close makes the next Execute build a new window rather than
         // activate a closed one.
         form.FormClosed += (_, _) => form = null;

@@ -60,8 +60,8 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
             for (int i = 0; i < n; i++) poly.Add(input.Polygon[i].XY);
             if (!IsFinitePolygon(poly)) { res.Error = "polygon has non-finite coordinates"; return res; }
 
-            Vec2 u;                 
-            Vec2 edgeOrigin;       
+            Vec2 u;
+            Vec2 edgeOrigin;
             if (input.DirectionMode == RibDirectionMode.GlobalX)
             {
                 u = new Vec2(1.0, 0.0);
@@ -96,7 +96,7 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
             }
             // v is u turned 90° counterclockwise. Rib lines are parallel to u at offsets s along v
             // from edgeOrigin.
-            Vec2 v = new Vec2(-u.Y, u.X);  
+            Vec2 v = new Vec2(-u.Y, u.X);
 
             res.EdgeDirection = u;
             res.PerpDirection = v;
@@ -125,11 +125,11 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
             double offsetStart;
             if (input.EdgeOffset <= Eps)
             {
-                offsetStart = sRef;                        
+                offsetStart = sRef;
             }
             else
             {
-                offsetStart = sRef + cSign * input.EdgeOffset;  
+                offsetStart = sRef + cSign * input.EdgeOffset;
             }
 
             List<double> disps = new List<double>();
@@ -164,7 +164,7 @@ namespace DRADEREX.AddIns.JoistRibs.Engine
 
             foreach (double s in disps)
             {
-                Vec2 q = edgeOrigin + v * s;   
+                Vec2 q = edgeOrigin + v * s;
                 // The indices ClipLineToPolygon assigns are discarded. Every span is renumbered
                 // from ribIndex below, so numbering runs on across all lines starting at 1.
                 int skip = 1;

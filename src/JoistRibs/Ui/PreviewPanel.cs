@@ -323,8 +323,7 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
 
             if (marquing && e.Button == MouseButtons.Left)
             {
-                Point up = e.Location;
-                FinalizeMarqueeAt(up);
+                FinalizeMarqueeAt(e.Location);
             }
             else if (Capture && e.Button == MouseButtons.Left)
             {
@@ -340,8 +339,7 @@ namespace DRADEREX.AddIns.JoistRibs.Ui
             // position. When this class releases capture itself, marquing is already false and
             // nothing happens here.
             if (!marquing || Capture) return;
-            Point up = PointToClient(Control.MousePosition);
-            FinalizeMarqueeAt(up);
+            FinalizeMarqueeAt(PointToClient(Control.MousePosition));
         }
 
         public void CancelMarquee()
